@@ -91,7 +91,6 @@ namespace WebRTCClient.Tests
             Client.OnFileShared += (u, url) => Add($"OnFileShared {u} {url}");
             Client.OnShareFileSuccess += () => Add("OnShareFileSuccess");
             Client.OnShareFileFailure += () => Add("OnShareFileFailure");
-            Client.OnPeerConnectionStats += (n, r, s, t) => Add($"OnPeerConnectionStats {n} {t}");
             Client.OnUserOffline += u => Add($"OnUserOffline {u}");
             Client.OnIceBlocked += n => Add($"OnIceBlocked {n}");
             Client.OnCallDisconnected += () => Add("OnCallDisconnected");
