@@ -25,6 +25,7 @@ typedef void (*text_cb)(const char *msg);
 typedef void (*binary_cb)(const uint8_t *msg, int size);
 typedef void (*candidate_cb)(const char *sdp_mid, int sdp_mline_index, const char *sdp);
 typedef void (*stats_cb)(int received_kbps, int sent_kbps, const char *local_candidate_type);
+typedef void (*audio_cb)(const uint8_t *data, int bits, int rate, int channels, int frames);
 
 typedef struct rtc {
     pthread_mutex_t mu;      /* guards the state below */
@@ -38,6 +39,7 @@ typedef struct rtc {
     binary_cb on_data_binary;
     candidate_cb on_ice_candidate;
     stats_cb on_stats;
+    audio_cb on_audio;
     int audio, video, width, height, fps, camera_open, local_video, recv_video, recv_audio;
     int listen_fd, port, link_fd, linked, offerer, connecting, remote_port, stun_fd;
     long long bytes_in, bytes_out, stats_in, stats_out;
@@ -156,6 +158,8 @@ static void read_link(rtc *r, int fd)
             r->on_data_binary(buf, len);
         else if (h[0] == 'v' && len >= 8 && r->on_render_remote)
             r->on_render_remote(buf + 8, get32(buf), get32(buf + 4), 0);
+        else if (h[0] == 'a' && len >= 16 && r->on_audio)
+            r->on_audio(buf + 16, get32(buf), get32(buf + 4), get32(buf + 8), get32(buf + 12));
     }
     free(buf);
     pthread_mutex_lock(&r->mu);
@@ -551,7 +555,8 @@ int RunTurnServer(rtc *r, const char *bind_ip, const char *ip, const char *realm
 void setWebRtcCallBack(rtc *r, render_cb on_render_local, render_cb on_render_remote, event_cb on_error,
                        event_cb on_ice_connected, event_cb on_ice_disconnected, event_cb on_ice_failed,
                        success_cb on_success, failure_cb on_failure, text_cb on_data_message,
-                       binary_cb on_data_binary, candidate_cb on_ice_candidate, stats_cb on_stats)
+                       binary_cb on_data_binary, candidate_cb on_ice_candidate, stats_cb on_stats,
+                       audio_cb on_audio)
 {
     if (!r) return;
     r->on_render_local = on_render_local;
@@ -566,4 +571,5 @@ void setWebRtcCallBack(rtc *r, render_cb on_render_local, render_cb on_render_re
     r->on_data_binary = on_data_binary;
     r->on_ice_candidate = on_ice_candidate;
     r->on_stats = on_stats;
+    r->on_audio = on_audio;
 }

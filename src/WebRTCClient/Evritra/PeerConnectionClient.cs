@@ -263,9 +263,11 @@ namespace WebRTCClient.Evritra
                 peerconnection.OnError += WebRTCClient_OnError;
                 peerconnection.OnIceConnected += WebRTCClient_OnIceConnected;
                 peerconnection.OnIceFailed += Peerconnection_OnIceFailed;
+                peerconnection.OnIceDisconnected += Peerconnection_OnIceDisconnected;
                 peerconnection.OnDataMessage += WebRTCClient_OnDataMessage;
                 peerconnection.OnDataBinaryMessage += WebRTCClient_OnDataBinaryMessage;
                 peerconnection.OnRenderRemote += WebRTCClient_OnRenderRemote;
+                peerconnection.OnRenderLocal += WebRTCClient_OnRenderLocal;
                 peerconnection.OnRenderAudio += Peerconnection_OnRenderAudio;                   //audio
                 peerconnection.OnPeerConnectionStats += WebRTCClient_OnPeerConnectionStats;
 
@@ -316,6 +318,11 @@ namespace WebRTCClient.Evritra
         private void Peerconnection_OnIceFailed()
         {
             OnICEFailed?.Invoke(_name);
+        }
+
+        private void Peerconnection_OnIceDisconnected()
+        {
+            OnICEDisconnected?.Invoke(_name);
         }
 
         /// <summary>

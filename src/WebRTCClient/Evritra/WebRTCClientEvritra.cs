@@ -323,6 +323,8 @@ namespace WebRTCClient.Evritra
             peerConnection.OnICEFailed += PeerConnectionClient_OnICEFailed;
 
             peerConnection.OnRenderRemote += PeerConnectionClient_OnRenderRemote;
+            peerConnection.OnRenderAudio += PeerConnectionClient_OnRenderAudio;
+            peerConnection.OnRenderLocal += PeerConnectionClient_OnRenderLocal;
             peerConnection.OnPeerConnectionStats += PeerConnectionClient_OnPeerConnectionStats;
 
             peerConnection.OnMessageReceived += PeerConnectionClient_OnMessageReceived;
@@ -337,6 +339,10 @@ namespace WebRTCClient.Evritra
             byte[] data, int bits_per_sample, int sample_rate, int number_of_channels, int number_of_frames)
         {
             OnRenderRemoteAudio?.Invoke(name, data, bits_per_sample, sample_rate, number_of_channels, number_of_frames);
+        }
+        private void PeerConnectionClient_OnRenderLocal(string name, byte[] frame_buffer, uint w, uint h, uint r)
+        {
+            OnRenderLocal?.Invoke(name, frame_buffer, w, h, r);
         }
         private int renderRemoteCount = -1;
         private bool bEnableStats;
@@ -627,6 +633,8 @@ namespace WebRTCClient.Evritra
             peerConnection.OnICEDisconnected += PeerConnectionClient_OnICEDisconnected;
             peerConnection.OnICEFailed += PeerConnectionClient_OnICEFailed;
             peerConnection.OnRenderRemote += PeerConnectionClient_OnRenderRemote;
+            peerConnection.OnRenderAudio += PeerConnectionClient_OnRenderAudio;
+            peerConnection.OnRenderLocal += PeerConnectionClient_OnRenderLocal;
             peerConnection.OnPeerConnectionStats += PeerConnectionClient_OnPeerConnectionStats;
 
             peerConnection.OnMessageReceived += PeerConnectionClient_OnMessageReceived;
@@ -814,6 +822,7 @@ namespace WebRTCClient.Evritra
                     if (webrtcList.ContainsKey(userID) && webrtcList.TryGetValue(userID, out peerConnection))
                     {
                         byte[] buf = new byte[(screenWidth * 3) * screenHeight / 2];
+                        convertRGBToI420(buffer, buf, width, height);
                         peerConnection.UpdateBuffer(buf, (screenWidth * 3) * screenHeight / 2);
                     }
                 }
@@ -823,7 +832,33 @@ namespace WebRTCClient.Evritra
                     if (webrtcList.ContainsKey(ownerID) && webrtcList.TryGetValue(ownerID, out peerConnection))
                     {
                         byte[] buf = new byte[(screenWidth * 3) * screenHeight / 2];
+                        convertRGBToI420(buffer, buf, width, height);
                         peerConnection.UpdateBuffer(buf, (screenWidth * 3) * screenHeight / 2);
+                    }
+                }
+            }
+        }
+
+        /// <summary>
+        /// Converts packed RGB (3 bytes a pixel, R G B) into I420 with the BT.601 coefficients; each
+        /// 2x2 block takes its U and V from its top-left pixel.
+        /// </summary>
+        private static void convertRGBToI420(byte[] rgb, byte[] i420, int width, int height)
+        {
+            int uOffset = width * height;
+            int vOffset = uOffset + (width / 2) * (height / 2);
+            for (int y = 0; y < height; y++)
+            {
+                for (int x = 0; x < width; x++)
+                {
+                    int i = (y * width + x) * 3;
+                    int r = rgb[i], g = rgb[i + 1], b = rgb[i + 2];
+                    i420[y * width + x] = (byte)(((66 * r + 129 * g + 25 * b + 128) >> 8) + 16);
+                    if (y % 2 == 0 && x % 2 == 0)
+                    {
+                        int c = (y / 2) * (width / 2) + x / 2;
+                        i420[uOffset + c] = (byte)(((-38 * r - 74 * g + 112 * b + 128) >> 8) + 128);
+                        i420[vOffset + c] = (byte)(((112 * r - 94 * g - 18 * b + 128) >> 8) + 128);
                     }
                 }
             }
@@ -1743,6 +1778,7 @@ namespace WebRTCClient.Evritra
                 ownerPeerConnectionClient.OnICEConnected += PeerConnectionClient_OnICEConnected;
                 ownerPeerConnectionClient.OnICEDisconnected += PeerConnectionClient_OnICEDisconnected;
                 ownerPeerConnectionClient.OnICEFailed += PeerConnectionClient_OnICEFailed;
+                ownerPeerConnectionClient.OnRenderLocal += PeerConnectionClient_OnRenderLocal;
 
                 ownerPeerConnectionClient.OnPeerConnectionStats += PeerConnectionClient_OnPeerConnectionStats;
 
@@ -1779,6 +1815,7 @@ namespace WebRTCClient.Evritra
                             += PeerConnectionClient_OnICEDisconnected;
                         participantPeerConnectionClient.OnICEFailed += PeerConnectionClient_OnICEFailed;
                         participantPeerConnectionClient.OnRenderRemote += PeerConnectionClient_OnRenderRemote;
+                        participantPeerConnectionClient.OnRenderAudio += PeerConnectionClient_OnRenderAudio;
                         participantPeerConnectionClient.OnPeerConnectionStats
                             += PeerConnectionClient_OnPeerConnectionStats;
 
@@ -1923,6 +1960,7 @@ namespace WebRTCClient.Evritra
             participantPeerConnectionClient.OnICEDisconnected += PeerConnectionClient_OnICEDisconnected;
             participantPeerConnectionClient.OnICEFailed += PeerConnectionClient_OnICEFailed;
             participantPeerConnectionClient.OnRenderRemote += PeerConnectionClient_OnRenderRemote;
+            participantPeerConnectionClient.OnRenderAudio += PeerConnectionClient_OnRenderAudio;
             participantPeerConnectionClient.OnPeerConnectionStats += PeerConnectionClient_OnPeerConnectionStats;
 
             participantPeerConnectionClient.OnMessageReceived += PeerConnectionClient_OnMessageReceived;

@@ -63,6 +63,13 @@ namespace WebRtc.NET.DllImport
         [UnmanagedFunctionPointer(System.Runtime.InteropServices.CallingConvention.Cdecl)]
         public delegate void _OnPeerConnectionStatsCallback(int received_kbps, int sent_kbps, string local_candidate_type);
 
+        /// <summary>
+        /// Passes one frame of remote audio; onRenderAudio copies bits_per_sample / 8 *
+        /// number_of_channels * number_of_frames bytes, as onDataBinaryMessage copies its size.
+        /// </summary>
+        [UnmanagedFunctionPointer(System.Runtime.InteropServices.CallingConvention.Cdecl)]
+        public delegate void _OnRenderAudioCallback(IntPtr data, int bits_per_sample, int sample_rate, int number_of_channels, int number_of_frames);
+
 
         #region  Dll
         /// <summary>
@@ -150,7 +157,7 @@ namespace WebRtc.NET.DllImport
         private static extern void GetStats(IntPtr pRTCObject);
 
         /// <summary>
-        /// Registers all twelve callbacks in one call; the argument order must match the native
+        /// Registers all thirteen callbacks in one call; the argument order must match the native
         /// parameter order, because a swapped pair would route native events to the wrong managed
         /// handler.
         /// </summary>
@@ -167,7 +174,8 @@ namespace WebRtc.NET.DllImport
              [MarshalAs(UnmanagedType.FunctionPtr)] _OnDataMessageCallback onDataMessage,
              [MarshalAs(UnmanagedType.FunctionPtr)] _OnDataBinaryMessageCallback onDataBinaryMessage,
              [MarshalAs(UnmanagedType.FunctionPtr)] _OnIceCandidateCallback onIceCandidate,
-            [MarshalAs(UnmanagedType.FunctionPtr)] _OnPeerConnectionStatsCallback OnPeerConnectionStats
+            [MarshalAs(UnmanagedType.FunctionPtr)] _OnPeerConnectionStatsCallback OnPeerConnectionStats,
+             [MarshalAs(UnmanagedType.FunctionPtr)] _OnRenderAudioCallback onRenderAudio
              );
 
         #endregion
@@ -248,6 +256,7 @@ namespace WebRtc.NET.DllImport
         _OnDataBinaryMessageCallback onDataBinaryMessage;
         _OnIceCandidateCallback onIceCandidate;
         _OnPeerConnectionStatsCallback onPeerConnectionStats;
+        _OnRenderAudioCallback onRenderAudio;
 
         /// <summary>
         /// Set at the start of Dispose so callbacks arriving during or after teardown raise no
@@ -464,14 +473,24 @@ namespace WebRtc.NET.DllImport
                 }
             };
 
+            onRenderAudio = (data, bits_per_sample, sample_rate, number_of_channels, number_of_frames) =>
+            {
+                if (OnRenderAudio != null && !mIsQuit)
+                {
+                    byte[] audioData = new byte[bits_per_sample / 8 * number_of_channels * number_of_frames];
+                    Marshal.Copy(data, audioData, 0, audioData.Length);
+                    OnRenderAudio(audioData, bits_per_sample, sample_rate, number_of_channels, number_of_frames);
+                }
+            };
+
             #endregion
 
-            // The twelve delegate fields are passed here rather than the lambdas directly, so the
+            // The thirteen delegate fields are passed here rather than the lambdas directly, so the
             // same delegate instances that the fields keep alive are the ones the native side
             // calls.
             setWebRtcCallBack(objectModel, onRenderLocal, onRenderRemote, onError, onIceConnected,
                               onIceDisconnected, onIceFailed, onSuccess, onFailure, onDataMessage,
-                              onDataBinaryMessage, onIceCandidate,  onPeerConnectionStats);
+                              onDataBinaryMessage, onIceCandidate,  onPeerConnectionStats, onRenderAudio);
         }
 
         // 静态方法  
