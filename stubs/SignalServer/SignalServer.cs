@@ -6,8 +6,10 @@
  */
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.Sockets;
 using System.Net.WebSockets;
 using System.Text;
 using System.Threading;
@@ -24,6 +26,7 @@ namespace SignalServer
             public WebSocket webSocket;
             public HttpListenerContext context;
             public bool isInCall;
+            public string room;
             public SemaphoreSlim sendLock = new SemaphoreSlim(1, 1);
 
             public void Send(string message)
@@ -60,9 +63,35 @@ namespace SignalServer
             }
         }
 
+        class Room
+        {
+            public string creator;
+            public List<string> members = new List<string>();
+        }
+
+        /// <summary>
+        /// One media link of a group call: the user's own (ConnectTo == user) or one that receives
+        /// the media of ConnectTo.
+        /// </summary>
+        class Link
+        {
+            public string room, user, connectTo;
+            public TcpListener listener;
+            public TcpClient tcp;
+
+            public void Close()
+            {
+                listener.Stop();
+                tcp?.Close();
+            }
+        }
+
         private HttpListener listener;
         private object sync = new object();
         private Dictionary<string, Client> clients = new Dictionary<string, Client>();
+        private Dictionary<string, Room> rooms = new Dictionary<string, Room>();
+        private List<Link> links = new List<Link>();
+        private int roomCount;
 
         public static void Main(string[] args)
         {
@@ -86,7 +115,14 @@ namespace SignalServer
         /// </summary>
         public void Stop()
         {
-            listener.Stop();
+            try
+            {
+                listener.Stop();
+            }
+            catch (ObjectDisposedException)
+            {
+                // a connection that was closing at the same moment
+            }
             List<Client> all;
             lock (sync)
             {
@@ -97,6 +133,16 @@ namespace SignalServer
             {
                 client.webSocket.Abort();
                 client.context.Response.Abort();
+            }
+            List<Link> allLinks;
+            lock (sync)
+            {
+                allLinks = links.ToList();
+                links.Clear();
+            }
+            foreach (Link link in allLinks)
+            {
+                link.Close();
             }
         }
 
@@ -150,7 +196,7 @@ namespace SignalServer
             Console.WriteLine("SignalServer: " + userId + " connected");
 
             byte[] buffer = new byte[65536];
-            System.IO.MemoryStream text = new System.IO.MemoryStream();
+            MemoryStream text = new MemoryStream();
             try
             {
                 while (true)
@@ -191,6 +237,7 @@ namespace SignalServer
                 others = clients.Values.ToList();
             }
             Console.WriteLine("SignalServer: " + client.userId + " disconnected");
+            leaveRoom(client);
             foreach (Client other in others)
             {
                 other.Send(presenceEvent("__Event_User_Offline", client.userId));
@@ -264,6 +311,18 @@ namespace SignalServer
 
         private List<string> targets(Client sender, string destination)
         {
+            if (destination.StartsWith("group:"))
+            {
+                lock (sync)
+                {
+                    Room room;
+                    if (!rooms.TryGetValue(destination.Substring("group:".Length), out room))
+                    {
+                        return new List<string>();
+                    }
+                    return room.members.Where(m => m != sender.userId).ToList();
+                }
+            }
             return destination.Split(',').Where(s => s.Length > 0).ToList();
         }
 
@@ -274,9 +333,197 @@ namespace SignalServer
                 case "__User_Update":
                     client.isInCall = (bool)msg["Properties"]["isInCall"];
                     break;
+                case "__GroupCall_Create":
+                    JsonData created = newMessage("__GroupCall_Create");
+                    lock (sync)
+                    {
+                        string id = "room" + (++roomCount);
+                        rooms[id] = new Room { creator = client.userId };
+                        created["Properties"]["GroupId"] = id;
+                    }
+                    created["Properties"]["Status"] = "OK";
+                    client.Send(created.ToJson());
+                    break;
+                case "__GroupCall_Join":
+                    joinRoom(client, msg["Properties"]["__GroupId"].ToString());
+                    break;
+                case "__GroupCall_Leave":
+                    leaveRoom(client);
+                    break;
+                case "__GroupCall_Connect":
+                    connectMedia(client, msg["Properties"]["__GroupId"].ToString(), msg["Properties"]["ConnectTo"].ToString());
+                    break;
                 default:
                     break;
             }
+        }
+
+        private void joinRoom(Client client, string groupId)
+        {
+            JsonData reply = newMessage("__GroupCall_Join");
+            reply["Properties"]["GroupId"] = groupId;
+            reply["Body"] = new JsonData();
+            reply["Body"]["participants"] = newArray();
+            List<Client> others = new List<Client>();
+            lock (sync)
+            {
+                Room room;
+                if (rooms.TryGetValue(groupId, out room))
+                {
+                    if (!room.members.Contains(client.userId))
+                    {
+                        room.members.Add(client.userId);
+                    }
+                    client.room = groupId;
+                    foreach (string member in room.members)
+                    {
+                        reply["Body"]["participants"].Add(member);
+                        Client other;
+                        if (member != client.userId && clients.TryGetValue(member, out other))
+                        {
+                            others.Add(other);
+                        }
+                    }
+                    reply["Properties"]["Status"] = "OK";
+                    reply["Body"]["creator"] = room.creator;
+                }
+                else
+                {
+                    reply["Properties"]["Status"] = "NOT_FOUND";
+                    reply["Body"]["creator"] = "";
+                }
+            }
+            client.Send(reply.ToJson());
+            foreach (Client other in others)
+            {
+                JsonData joined = newMessage("__Event_GroupCall_Participant_Join");
+                joined["Properties"]["UserId"] = client.userId;
+                other.Send(joined.ToJson());
+            }
+        }
+
+        private void leaveRoom(Client client)
+        {
+            List<Client> others = new List<Client>();
+            List<Link> closed;
+            lock (sync)
+            {
+                Room room;
+                if (client.room == null || !rooms.TryGetValue(client.room, out room))
+                {
+                    return;
+                }
+                room.members.Remove(client.userId);
+                foreach (string member in room.members)
+                {
+                    Client other;
+                    if (clients.TryGetValue(member, out other))
+                    {
+                        others.Add(other);
+                    }
+                }
+                if (room.members.Count == 0)
+                {
+                    rooms.Remove(client.room);
+                }
+                closed = links.Where(l => l.room == client.room && l.user == client.userId).ToList();
+                links.RemoveAll(l => closed.Contains(l));
+                client.room = null;
+            }
+            foreach (Link link in closed)
+            {
+                link.Close();
+            }
+            foreach (Client other in others)
+            {
+                JsonData left = newMessage("__Event_GroupCall_Participant_Left");
+                left["Properties"]["UserId"] = client.userId;
+                other.Send(left.ToJson());
+            }
+        }
+
+        /// <summary>
+        /// The media side of __GroupCall_Connect: a new TCP link in the engine stand-in's form, its
+        /// answer and its candidate.
+        /// </summary>
+        private void connectMedia(Client client, string groupId, string connectTo)
+        {
+            Link link = new Link { room = groupId, user = client.userId, connectTo = connectTo };
+            link.listener = new TcpListener(IPAddress.Loopback, 0);
+            link.listener.Start();
+            lock (sync)
+            {
+                links.Add(link);
+            }
+            Task.Run(() => relay(link));
+            int port = ((IPEndPoint)link.listener.LocalEndpoint).Port;
+
+            JsonData answer = newMessage("__GroupCall_Connect");
+            answer["Properties"]["Status"] = "OK";
+            answer["Properties"]["GroupId"] = groupId;
+            answer["Properties"]["ConnectTo"] = connectTo;
+            answer["Properties"]["SdpAnswer"] = "v=0\r\no=- 0 0 IN IP4 127.0.0.1\r\ns=-\r\nt=0 0\r\n";
+            client.Send(answer.ToJson());
+
+            JsonData candidate = newMessage("__Event_GroupCall_Ice_Candidate");
+            candidate["Properties"]["ConnectTo"] = connectTo;
+            candidate["Properties"]["candidate"] = new JsonData();
+            candidate["Properties"]["candidate"]["sdpMid"] = "0";
+            candidate["Properties"]["candidate"]["sdpMLineIndex"] = 0;
+            candidate["Properties"]["candidate"]["candidate"] = "candidate:1 1 tcp 2122260223 127.0.0.1 " + port + " typ host";
+            client.Send(candidate.ToJson());
+        }
+
+        /// <summary>
+        /// Frames from a user's own link are copied to every other member's link for that user.
+        /// </summary>
+        private async Task relay(Link link)
+        {
+            try
+            {
+                link.tcp = await link.listener.AcceptTcpClientAsync();
+                link.listener.Stop();
+                Stream stream = link.tcp.GetStream();
+                byte[] head = new byte[5];
+                while (true)
+                {
+                    await stream.ReadExactlyAsync(head, 0, 5);
+                    byte[] payload = new byte[head[1] << 24 | head[2] << 16 | head[3] << 8 | head[4]];
+                    await stream.ReadExactlyAsync(payload, 0, payload.Length);
+                    if (link.connectTo != link.user)
+                    {
+                        continue;
+                    }
+                    List<Link> receivers;
+                    lock (sync)
+                    {
+                        receivers = links.Where(l => l.room == link.room && l.connectTo == link.user && l.user != link.user && l.tcp != null).ToList();
+                    }
+                    foreach (Link receiver in receivers)
+                    {
+                        try
+                        {
+                            lock (receiver)
+                            {
+                                Stream output = receiver.tcp.GetStream();
+                                output.Write(head, 0, 5);
+                                output.Write(payload, 0, payload.Length);
+                            }
+                        }
+                        catch (Exception)
+                        {
+                        }
+                    }
+                }
+            }
+            catch (Exception)
+            {
+            }
+            lock (sync)
+            {
+                links.Remove(link);
+            }
+            link.Close();
         }
 
         private static JsonData newMessage(string type)
