@@ -95,12 +95,19 @@ namespace WebRTCClient.Tests
         {
             using (Net net = new Net())
             {
-                Peer alice = net.Connect("alice"), bob = net.Connect("bob");
+                Peer alice = net.Connect("alice"), bob = net.Connect("bob"), carol = net.Connect("carol");
                 alice.Client.makeCall("bob", Peer.Ice, true, RTCCallType.N2N);
                 bob.WaitFor("OnCallIncoming alice alice True N2N");
                 alice.Client.cancelCall("bob");
                 bob.WaitFor("OnCallClosed alice cancel");
                 alice.WaitFor("OnCloseCall cancel success");
+
+                Group(bob, alice);
+                bob.Client.inviteUser("carol");
+                carol.WaitFor("OnCallIncoming bob bob True N2N");
+                bob.Client.cancelInvite("carol");
+                carol.WaitFor("OnCallClosed bob cancel");
+                bob.WaitFor("OnCancelInvite success");
             }
         }
 

@@ -114,6 +114,7 @@ namespace WebRTCClient.Tests
             Client.OnInviteRejected += u => Add($"OnInviteRejected {u}");
             Client.OnLocalVideoEnabled += (u, e) => Add($"OnLocalVideoEnabled {u} {e}");
             Client.OnRecordStatus += s => Add($"OnRecordStatus {s}");
+            Client.OnCancelInvite += s => Add($"OnCancelInvite {s}");
             Client.OnRenderRemote += (n, f, w, h, r) =>
             {
                 LastRemoteFrame = f.Take((int)(w * h * 3 / 2)).ToArray();
