@@ -12,7 +12,7 @@ namespace WebRTCClient.Tests
             callee.WaitFor($"OnCallIncoming {caller.Id}  True P2P");
         }
 
-        static void Call(Peer caller, Peer callee)
+        internal static void Call(Peer caller, Peer callee)
         {
             Ring(caller, callee);
             callee.Client.answerCall(Peer.Ice);

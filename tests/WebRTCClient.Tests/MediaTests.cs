@@ -3,22 +3,12 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using WebRtc.NET.DllImport;
-using WebRTCClient.Evritra;
 using Xunit;
 
 namespace WebRTCClient.Tests
 {
     public class MediaTests
     {
-        static void Call(Peer caller, Peer callee)
-        {
-            caller.Client.makeCall(callee.Id, Peer.Ice, true, RTCCallType.P2P);
-            callee.WaitFor($"OnCallIncoming {caller.Id}  True P2P");
-            callee.Client.answerCall(Peer.Ice);
-            caller.WaitFor("OnCallConnected " + callee.Id);
-            callee.WaitFor("OnCallConnected " + caller.Id);
-        }
-
         [Fact]
         public void LocalPreview_FramesAtCaptureSize()
         {
@@ -26,7 +16,7 @@ namespace WebRTCClient.Tests
             {
                 Peer alice = net.Connect("alice"), bob = net.Connect("bob");
                 alice.Client.SetVideoCaptureParameter(80, 60, 15, false);
-                Call(alice, bob);
+                CallTests.Call(alice, bob);
                 Peer.WaitUntil(() => alice.LocalFrames > 2, "local frames");
                 Assert.Equal("80x60", alice.LastLocalSize);
             }
@@ -39,7 +29,7 @@ namespace WebRTCClient.Tests
             {
                 Peer alice = net.Connect("alice"), bob = net.Connect("bob");
                 alice.Client.SetVideoCaptureParameter(4, 2, 15, true);
-                Call(alice, bob);
+                CallTests.Call(alice, bob);
 
                 byte[] first = Enumerable.Range(1, 12).Select(i => (byte)i).ToArray();
                 alice.Client.updateVirtualCam_I420(first, first.Length);
@@ -63,7 +53,7 @@ namespace WebRTCClient.Tests
             using (Net net = new Net())
             {
                 Peer alice = net.Connect("alice"), bob = net.Connect("bob");
-                Call(alice, bob);
+                CallTests.Call(alice, bob);
                 Peer.WaitUntil(() => bob.AudioFrames > 0, "audio at bob");
                 try
                 {
@@ -88,7 +78,7 @@ namespace WebRTCClient.Tests
             using (Net net = new Net())
             {
                 Peer alice = net.Connect("alice"), bob = net.Connect("bob");
-                Call(alice, bob);
+                CallTests.Call(alice, bob);
                 bob.Client.release();
                 alice.WaitFor("OnIceBlocked bob");
             }
