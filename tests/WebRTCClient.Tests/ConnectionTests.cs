@@ -7,19 +7,16 @@ namespace WebRTCClient.Tests
     public class ConnectionTests
     {
         [Fact]
-        public void Connect_TakenBeforeOrAfterConnecting_ClientCallsOverIt()
+        public void Connect_TakenBeforeOrAfterConnecting_ClientKnowsItsId()
         {
             using (Net net = new Net())
             {
                 Peer before = net.Connect("alice");
-                Peer after = new Peer("bob");
-                after.Signal.ConnectServer(net.Url, "bob");
-                after.Client.InitializeConnectManager(after.Signal);
-
-                before.Client.makeCall("nobody", Peer.Ice, true, RTCCallType.P2P);
-                after.Client.makeCall("nobody", Peer.Ice, true, RTCCallType.P2P);
-                before.WaitFor("OnMakeCall nobody offline");
-                after.WaitFor("OnMakeCall nobody offline");
+                Peer after = net.Connect("bob", false);
+                // Each leaves its own ID out of the group's members.
+                GroupCallTests.Group(before, after);
+                after.WaitFor("OnJoinedGroupCallSuccess alice");
+                Assert.False(before.Has("OnJoinedGroupCallSuccess alice"));
             }
         }
 

@@ -5,7 +5,7 @@ namespace WebRTCClient.Tests
 {
     public class GroupCallTests
     {
-        static void Group(Peer owner, Peer invitee)
+        internal static void Group(Peer owner, Peer invitee)
         {
             owner.Client.makeCall(invitee.Id, Peer.Ice, true, RTCCallType.N2N);
             invitee.WaitFor($"OnCallIncoming {owner.Id} {owner.Id} True N2N");

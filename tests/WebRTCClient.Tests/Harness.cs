@@ -39,11 +39,18 @@ namespace WebRTCClient.Tests
             }
         }
 
-        public Peer Connect(string id)
+        public Peer Connect(string id, bool takenBeforeConnecting = true)
         {
             Peer peer = new Peer(id);
-            peer.Client.InitializeConnectManager(peer.Signal);
+            if (takenBeforeConnecting)
+            {
+                peer.Client.InitializeConnectManager(peer.Signal);
+            }
             peer.Signal.ConnectServer(Url, id);
+            if (!takenBeforeConnecting)
+            {
+                peer.Client.InitializeConnectManager(peer.Signal);
+            }
             peers.Add(peer);
             return peer;
         }
