@@ -17,26 +17,14 @@ namespace WebRTCClient.Tests
     /// </summary>
     class Net : IDisposable
     {
-        public readonly int Port;
+        public readonly int Port = FreePort();
         public readonly SignalServer.Server Server = new SignalServer.Server();
         public string Url => "ws://127.0.0.1:" + Port + "/";
         readonly List<Peer> peers = new List<Peer>();
 
         public Net()
         {
-            // A free port may be taken again before the server binds it; then another is tried.
-            for (int tries = 1; ; tries++)
-            {
-                Port = FreePort();
-                try
-                {
-                    Server.Start("127.0.0.1:" + Port);
-                    return;
-                }
-                catch (HttpListenerException) when (tries < 5)
-                {
-                }
-            }
+            Server.Start("127.0.0.1:" + Port);
         }
 
         public Peer Connect(string id, bool takenBeforeConnecting = true)
