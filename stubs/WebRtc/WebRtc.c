@@ -30,6 +30,7 @@ typedef void (*audio_cb)(const uint8_t *data, int bits, int rate, int channels, 
 typedef struct rtc {
     pthread_mutex_t mu;      /* guards the state below */
     pthread_mutex_t send_mu; /* one writer on the link at a time */
+    pthread_cond_t candidate_cv; /* a candidate came, or the object was disposed */
     int refs, closed;
     render_cb on_render_local, on_render_remote;
     event_cb on_error, on_ice_connected, on_ice_disconnected, on_ice_failed;
@@ -41,7 +42,8 @@ typedef struct rtc {
     stats_cb on_stats;
     audio_cb on_audio;
     int audio, video, width, height, fps, camera_open, local_video, recv_video, recv_audio;
-    int listen_fd, port, link_fd, linked, offerer, connecting, remote_port, stun_fd;
+    int listen_fd, port, link_fd, linked, offerer, connecting, stun_fd;
+    int remote_ports[16], candidate_count, tried;
     long long bytes_in, bytes_out, stats_in, stats_out;
     double stats_time;
 } rtc;
@@ -198,19 +200,37 @@ static void *accept_thread(void *arg)
     return NULL;
 }
 
+/* Tries the candidates in the order they came until one connects; fails when none has come
+ * within ICE_WAIT seconds of the last failure. */
+#define ICE_WAIT 3
 static void *connect_thread(void *arg)
 {
     rtc *r = arg;
-    struct sockaddr_in a = { .sin_family = AF_INET, .sin_port = htons(r->remote_port) };
-    a.sin_addr.s_addr = htonl(INADDR_LOOPBACK);
-    int fd = socket(AF_INET, SOCK_STREAM, 0);
-    if (fd >= 0 && connect(fd, (struct sockaddr *)&a, sizeof a) == 0) {
-        link_up(r, fd);
-    } else {
+    struct timespec deadline = { 0, 0 };
+    pthread_mutex_lock(&r->mu);
+    for (;;) {
+        while (!r->closed && r->tried == r->candidate_count &&
+               pthread_cond_timedwait(&r->candidate_cv, &r->mu, &deadline) == 0)
+            ;
+        if (r->closed || r->tried == r->candidate_count)
+            break;
+        struct sockaddr_in a = { .sin_family = AF_INET, .sin_port = htons(r->remote_ports[r->tried++]) };
+        pthread_mutex_unlock(&r->mu);
+        a.sin_addr.s_addr = htonl(INADDR_LOOPBACK);
+        int fd = socket(AF_INET, SOCK_STREAM, 0);
+        if (fd >= 0 && connect(fd, (struct sockaddr *)&a, sizeof a) == 0) {
+            link_up(r, fd);
+            release(r);
+            return NULL;
+        }
         if (fd >= 0) close(fd);
-        if (live(r) && r->on_ice_failed)
-            r->on_ice_failed();
+        clock_gettime(CLOCK_MONOTONIC, &deadline);
+        deadline.tv_sec += ICE_WAIT;
+        pthread_mutex_lock(&r->mu);
     }
+    pthread_mutex_unlock(&r->mu);
+    if (live(r) && r->on_ice_failed)
+        r->on_ice_failed();
     release(r);
     return NULL;
 }
@@ -339,6 +359,11 @@ rtc *CreateRTCManaged(void)
     rtc *r = calloc(1, sizeof *r);
     pthread_mutex_init(&r->mu, NULL);
     pthread_mutex_init(&r->send_mu, NULL);
+    pthread_condattr_t attr;
+    pthread_condattr_init(&attr);
+    pthread_condattr_setclock(&attr, CLOCK_MONOTONIC);
+    pthread_cond_init(&r->candidate_cv, &attr);
+    pthread_condattr_destroy(&attr);
     r->refs = 1;
     r->width = 1280; r->height = 720; r->fps = 15;
     r->local_video = 1; r->recv_video = 1; r->recv_audio = 1;
@@ -353,6 +378,7 @@ void DisposeRTCManaged(rtc *r)
     r->closed = 1;
     if (r->listen_fd >= 0) shutdown(r->listen_fd, SHUT_RDWR);
     if (r->link_fd >= 0) shutdown(r->link_fd, SHUT_RDWR);
+    pthread_cond_broadcast(&r->candidate_cv);
     pthread_mutex_unlock(&r->mu);
     release(r);
 }
@@ -429,9 +455,10 @@ int AddIceCandidate(rtc *r, const char *sdp_mid, int sdp_mlineindex, const char 
         return 0;
     pthread_mutex_lock(&r->mu);
     int go = r->offerer && !r->connecting;
-    if (go) {
+    if (r->offerer && r->candidate_count < 16) {
         r->connecting = 1;
-        r->remote_port = port;
+        r->remote_ports[r->candidate_count++] = port;
+        pthread_cond_signal(&r->candidate_cv);
     }
     pthread_mutex_unlock(&r->mu);
     if (go)

@@ -65,6 +65,7 @@ namespace WebRTCClient.Tests
                 bob.Client.rejectCall();
                 alice.WaitFor("OnCallClosed bob reject");
                 bob.WaitFor("OnCloseCall reject success");
+                Call(bob, alice);
             }
         }
 
@@ -78,6 +79,7 @@ namespace WebRTCClient.Tests
                 alice.Client.cancelCall("bob");
                 bob.WaitFor("OnCallClosed alice cancel");
                 alice.WaitFor("OnCloseCall cancel success");
+                Call(bob, alice);
             }
         }
 
