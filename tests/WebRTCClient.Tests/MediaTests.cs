@@ -93,6 +93,19 @@ namespace WebRTCClient.Tests
         }
 
         [Fact]
+        public void CreateOffer_ReachesAnOfferOnlySubscriber()
+        {
+            using (WebRTCManaged engine = new WebRTCManaged())
+            {
+                string offer = null;
+                engine.OnSuccessOffer += sdp => offer = sdp;
+                Assert.True(engine.InitializePeerConnection());
+                engine.CreateOffer(true, true);
+                Peer.WaitUntil(() => offer != null, "the offer");
+            }
+        }
+
+        [Fact]
         public void StunServer_AnswersBindingWithSenderAddress_TurnNeedsAuthFile()
         {
             using (WebRTCManaged engine = new WebRTCManaged())

@@ -408,7 +408,7 @@ namespace WebRtc.NET.DllImport
             onSuccess = (type, sdp) =>
             {
                 Console.WriteLine("onSuccess：webrtc-------------------------------------------------------------------------------- ");
-                if (OnSuccessAnswer != null && !mIsQuit)
+                if (!mIsQuit)
                 {
                     if (type == "offer")
                     {
@@ -419,7 +419,7 @@ namespace WebRtc.NET.DllImport
                     }
                     else if (type == "answer")
                     {
-                        OnSuccessAnswer(sdp);
+                        OnSuccessAnswer?.Invoke(sdp);
                     }
                 }
             };
