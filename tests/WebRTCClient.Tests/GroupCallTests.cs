@@ -91,6 +91,26 @@ namespace WebRTCClient.Tests
         }
 
         [Fact]
+        public void InviteUser_OfflineOrTimedOut_ReportedAsInvite_NextInviteGoesOut()
+        {
+            using (Net net = new Net())
+            {
+                Peer alice = net.Connect("alice"), bob = net.Connect("bob"), carol = net.Connect("carol"), dave = net.Connect("dave");
+                Group(alice, bob);
+                alice.Client.inviteUser("nobody");
+                alice.WaitFor("OnInviteUser nobody offline");
+
+                alice.Client.inviteUser("carol");
+                carol.WaitFor("OnCallIncoming alice alice True N2N");
+                carol.Signal.SendTextMessage("{\"Headers\":{\"Destination\":\"alice\",\"Type\":\"GroupCall_Reply\"},\"Properties\":{\"Response\":\"Timeout\"}}");
+                alice.WaitFor("OnInviteTimeout carol");
+                alice.Client.inviteUser("dave");
+                alice.WaitFor("OnInviteUser dave success");
+                dave.WaitFor("OnCallIncoming alice alice True N2N");
+            }
+        }
+
+        [Fact]
         public void CancelInvitation_InviteeClosed()
         {
             using (Net net = new Net())

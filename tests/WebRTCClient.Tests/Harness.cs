@@ -107,6 +107,7 @@ namespace WebRTCClient.Tests
             Client.OnInviteUser += (u, s) => Add($"OnInviteUser {u} {s}");
             Client.OnInviteAccepted += u => Add($"OnInviteAccepted {u}");
             Client.OnInviteRejected += u => Add($"OnInviteRejected {u}");
+            Client.OnInviteTimeout += u => Add($"OnInviteTimeout {u}");
             Client.OnLocalVideoEnabled += (u, e) => Add($"OnLocalVideoEnabled {u} {e}");
             Client.OnRecordStatus += s => Add($"OnRecordStatus {s}");
             Client.OnCancelInvite += s => Add($"OnCancelInvite {s}");

@@ -919,6 +919,7 @@ namespace WebRTCClient.Evritra
         }
         private void closeAllCall()
         {
+            candidates?.Clear();
             if (webrtcList == null)
             {
                 return;
@@ -1227,6 +1228,7 @@ namespace WebRTCClient.Evritra
             remoteReady = true;
             userID = source;
             rtcCallType = RTCCallType.P2P;
+            remoteCandidates?.Clear();
 
             // send cached candidates
             if (candidates != null)
@@ -1433,6 +1435,8 @@ namespace WebRTCClient.Evritra
                         }
                         else
                         {
+                            currentInvited = null;
+                            clientStatus.inviteProgressStatus = InviteProgressStatus.IDLE;
                             OnInviteTimeout?.Invoke(source);
                         }
                     }                    
@@ -1719,7 +1723,7 @@ namespace WebRTCClient.Evritra
                                     {
                                         currentInvited = null;
                                         clientStatus.inviteProgressStatus = InviteProgressStatus.IDLE;
-                                        OnMakeCall?.Invoke(offlineUser, CALLSTATUS.offline);
+                                        OnInviteUser?.Invoke(offlineUser, CALLSTATUS.offline);
                                     }
                                 }                                    
                             }
