@@ -331,17 +331,17 @@ namespace WebRtc.NET.DllImport
                 {
                     // Frame size at 1.5 bytes per pixel with integer division, e.g. 640x480 gives
                     // 460,800 bytes and 3x3 gives 27/2 = 13.
-                    int bTemp = w * h * 3 / 2;
+                    int frameSize = w * h * 3 / 2;
                    
                     // Grows the buffer only when a frame is larger; after a 1280x720 frame, a
                     // 640x480 frame reuses the 1,382,400-byte array and fills only its first
                     // 460,800 bytes.
-                    if (mRenderLocal == null || mRenderLocalLength < bTemp)
+                    if (mRenderLocal == null || mRenderLocalLength < frameSize)
                     {
-                        mRenderLocal = new byte[bTemp];
-                        mRenderLocalLength = bTemp;
+                        mRenderLocal = new byte[frameSize];
+                        mRenderLocalLength = frameSize;
                     }
-                    Marshal.Copy(framebuffer, mRenderLocal, 0, bTemp);
+                    Marshal.Copy(framebuffer, mRenderLocal, 0, frameSize);
                     // Convert.ToUInt32 throws OverflowException for negative values, so a negative
                     // width, height or r would throw inside the native callback.
                     OnRenderLocal(mRenderLocal , Convert.ToUInt32(w), Convert.ToUInt32(h), Convert.ToUInt32(r));
@@ -354,13 +354,13 @@ namespace WebRtc.NET.DllImport
             {
                 if (OnRenderRemote != null && objectModel != IntPtr.Zero && framebuffer != IntPtr.Zero && !mIsQuit)
                 {
-                    int bTemp = w * h * 3 / 2;
-                    if (mRenderRemote == null||mRenderRemoteLength< bTemp)
+                    int frameSize = w * h * 3 / 2;
+                    if (mRenderRemote == null||mRenderRemoteLength< frameSize)
                     {
-                        mRenderRemote = new byte[bTemp];
-                        mRenderRemoteLength = bTemp;
+                        mRenderRemote = new byte[frameSize];
+                        mRenderRemoteLength = frameSize;
                     }
-                    Marshal.Copy(framebuffer, mRenderRemote, 0, bTemp);
+                    Marshal.Copy(framebuffer, mRenderRemote, 0, frameSize);
                     OnRenderRemote(mRenderRemote, Convert.ToUInt32(w), Convert.ToUInt32(h), Convert.ToUInt32(r));
                 }
             };
