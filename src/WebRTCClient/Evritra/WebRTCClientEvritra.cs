@@ -1280,7 +1280,7 @@ namespace WebRTCClient.Evritra
                     PeerConnectionClient peerConnection = getSession(source);
                     if (peerConnection != null)
                     {
-                        peerConnection.AddIceCandidate(sdp_mid, (int)sdp_mline_index, sdp);
+                        peerConnection.AddIceCandidate(sdp_mid, sdp_mline_index, sdp);
                     }
                 }
                 else
@@ -1592,7 +1592,7 @@ namespace WebRTCClient.Evritra
                 {
                     if(peerConnectionClient != null)
                     {
-                        peerConnectionClient.AddIceCandidate(sdp_mid, (UInt16)sdp_mline_index, sdp);
+                        peerConnectionClient.AddIceCandidate(sdp_mid, sdp_mline_index, sdp);
                     }
                 }
             }
@@ -1678,7 +1678,7 @@ namespace WebRTCClient.Evritra
                 {
                     for (int i = 0; i < blockedJson.Count; i++)
                     {
-                        string blockedUser = ((JsonData)blockedJson[i]).ToString();
+                        string blockedUser = blockedJson[i].ToString();
                         if (groupUserList != null)
                         {
                             if (groupUserList.Count > 0)
@@ -1711,7 +1711,7 @@ namespace WebRTCClient.Evritra
                 {
                     for (int i = 0; i < offlineJson.Count; i++)
                     {
-                        string offlineUser = ((JsonData)offlineJson[i]).ToString();
+                        string offlineUser = offlineJson[i].ToString();
                         if (groupUserList != null)
                         {
                             if (groupUserList.Count > 0)
@@ -1744,7 +1744,7 @@ namespace WebRTCClient.Evritra
                 {
                     for (int i = 0; i < sentJson.Count; i++)
                     {
-                        string sentUser = ((JsonData)sentJson[i]).ToString();
+                        string sentUser = sentJson[i].ToString();
                         if (groupUserList != null)
                         {
                             if (groupUserList.Count > 0)
@@ -2073,9 +2073,8 @@ namespace WebRTCClient.Evritra
 
         private void processGroupCallInvite(string inviter, string creater, string group)
         {
-            string room = group;
             callInviter = inviter;
-            groupRoom = room;
+            groupRoom = group;
             groupRoomOwner = creater;
             userID = inviter;
             remoteReady = true;
@@ -2466,7 +2465,7 @@ namespace WebRTCClient.Evritra
                 {
                     if(peerConnectionClient != null)
                     {
-                        peerConnectionClient.AddIceCandidate(sdp_mid, (UInt16)sdp_mline_index, sdp);
+                        peerConnectionClient.AddIceCandidate(sdp_mid, sdp_mline_index, sdp);
                     }
                     
                 }
